@@ -382,7 +382,7 @@ namespace Syvator.DigitalSlide
         /// Shrinks the size to fit within the limits while keeping the aspect ratio. A limit of 0
         /// or less is ignored. For example, 1000x500 with a 200x200 limit becomes 200x100.
         /// </summary>
-        private Size CalculateThumbnailSize(Size layerImageSize, int maxWidth, int maxHeight)
+        internal static Size CalculateThumbnailSize(Size layerImageSize, int maxWidth, int maxHeight)
         {
             Size thumbnailSize = layerImageSize;
             if (layerImageSize.Width < maxWidth && layerImageSize.Height < maxHeight)

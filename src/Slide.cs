@@ -305,26 +305,23 @@ namespace Syvator.DigitalSlide
 
 
         /// <summary>
-        /// Reads ROIs from info.ini directly under LocalPath. For a one-file slide LocalPath is the
-        /// data file, not its .dsmeta folder, so this path differs from InfoIniName.
+        /// Reads ROIs from InfoIniName, the slide folder's info.ini or, for a one-file slide, the
+        /// one in its .dsmeta folder.
         /// </summary>
         public List<ROI> GetROIs()
         {
             List<ROI> list = new List<ROI>();
-            string infoIniPath = Path.Combine(LocalPath, "info.ini");
-            SlideINI ini = new SlideINI(infoIniPath);
+            SlideINI ini = new SlideINI(InfoIniName);
             list = ini.GetROIs();
             return list;
         }
 
         /// <summary>
-        /// Writes to info.ini under LocalPath, not to InfoIniName, and updates the in-memory Guid
-        /// first.
+        /// Writes to InfoIniName, and updates the in-memory Guid first.
         /// </summary>
         public void ChangeGuid(string guid)
         {
-            string infoIniPath = Path.Combine(LocalPath, "info.ini");
-            INIFile iniFile = new INIFile(infoIniPath);
+            INIFile iniFile = new INIFile(InfoIniName);
 
             Guid = guid;
             iniFile.WriteValue("info", "Guid", Guid);

@@ -38,15 +38,18 @@ namespace Syvator.DigitalSlide
         private static void RecursiveGetSubSlides(DirectoryInfo dir
             , List<string> slideList)
         {
-            // Searches the whole subtree on every call, so a file found here is added again when
-            // the recursion reaches its subfolder. An access error inside this search throws,
-            // because it sits outside the try block.
+            // Searches the whole subtree on every call, so a file already found from a parent
+            // folder is skipped here. An access error inside this search throws, because it sits
+            // outside the try block.
             string[] subsvsFiles = Directory.EnumerateFiles(dir.FullName, "*.*", SearchOption.AllDirectories)
                 .Where(s => s.EndsWith(".svs")||s.EndsWith(".vms") || s.EndsWith(".vmu") || s.EndsWith(".ndpi") || s.EndsWith(".scn")
                     || s.EndsWith(".mrxs") || s.EndsWith(".svslide") || s.EndsWith(".bif")).ToArray();
             foreach (string file in subsvsFiles)
             {
-                slideList.Add(file);
+                if (!slideList.Contains(file))
+                {
+                    slideList.Add(file);
+                }
             }
 
             // A matching folder is added as one slide, and its subfolders are not searched for

@@ -168,11 +168,11 @@ namespace Syvator.DigitalSlide
 
             float result = 0;
             float.TryParse(value, out result);
-            // An unparsable or zero value writes 40 back to the file but still returns 0 on this
-            // call. The next call returns 40.
+            // An unparsable or zero value writes 40 back to the file and returns it.
             if (result == 0)
             {
                 SetScanObjective(40);
+                result = 40;
             }
             return result;
         }
