@@ -134,10 +134,8 @@ namespace Syvator.DigitalSlide
         {
             get
             {
-                string value;
-                return m_Description.TryGetValue("BackgroundColor", out value)
-                    ? int.Parse(value, NumberStyles.HexNumber)
-                    : 0xFFFFFF;
+                string value = GetDescriptionValue("BackgroundColor");
+                return value == null ? 0xFFFFFF : int.Parse(value, NumberStyles.HexNumber);
             }
         }
 
@@ -165,14 +163,12 @@ namespace Syvator.DigitalSlide
 
         public string GetBarcode()
         {
-            string value;
-            return m_Description.TryGetValue("Barcode", out value) ? value : null;
+            return GetDescriptionValue("Barcode");
         }
 
         public string GetBarcodeMetadataRaw()
         {
-            string value;
-            return m_Description.TryGetValue("BarcodeMetadata", out value) ? value : null;
+            return GetDescriptionValue("BarcodeMetadata");
         }
 
         public LayerInfo GetLayer(int layerIndex)
@@ -293,12 +289,22 @@ namespace Syvator.DigitalSlide
             return value == null ? string.Empty : value[0].ToString();
         }
 
-        private double GetDescriptionNumber(string key)
+        /// <summary>
+        /// Gets the description's value of the key, or null when it has none.
+        /// </summary>
+        private string GetDescriptionValue(string key)
         {
             string value;
+            return m_Description.TryGetValue(key, out value) ? value : null;
+        }
+
+        /// <summary>
+        /// Gets the description's number of the key, or 0 when it has none.
+        /// </summary>
+        private double GetDescriptionNumber(string key)
+        {
             double result;
-            return m_Description.TryGetValue(key, out value)
-                && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : 0;
+            return double.TryParse(GetDescriptionValue(key), NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : 0;
         }
 
         private byte[] GetImageData(short directory)
