@@ -303,11 +303,11 @@ namespace Syvator.DigitalSlide
 
         private Bitmap BufferToImage(byte[] buffer)
         {
-            using (MemoryStream stream = new MemoryStream(buffer))
-            {
-                Bitmap bitmap = new Bitmap(stream);
-                return bitmap;
-            }
+            // GDI+ reads the stream for as long as the bitmap lives, so it is left open. A
+            // MemoryStream holds no unmanaged resource and needs no Dispose.
+            MemoryStream stream = new MemoryStream(buffer);
+            Bitmap bitmap = new Bitmap(stream);
+            return bitmap;
         }
 
         /// <summary>
@@ -1276,6 +1276,8 @@ namespace Syvator.DigitalSlide
             // and so on. Otherwise the plain name is tried first, then "a(1).jpg", "a(2).jpg".
             if (isIncreasing)
             {
+                // Braces are doubled so that String.Format keeps them in the name.
+                fileName = fileName.Replace("{", "{{").Replace("}", "}}");
                 int index = fileName.LastIndexOf(".");
 
                 // A name without an extension, or one whose only dot is the first character, is

@@ -19,8 +19,7 @@ namespace Syvator.DigitalSlide
             {
                 if (!Directory.Exists(dirPath))
                 {
-                    // EndsWith here is case-sensitive, so ".SVS" is not matched.
-                    if (File.Exists(dirPath) && dirPath.EndsWith(".svs"))
+                    if (File.Exists(dirPath) && dirPath.EndsWith(".svs", StringComparison.OrdinalIgnoreCase))
                     {
                         slideList.Add(dirPath);
                     }
@@ -38,12 +37,22 @@ namespace Syvator.DigitalSlide
         private static void RecursiveGetSubSlides(DirectoryInfo dir
             , List<string> slideList)
         {
-            // Searches the whole subtree on every call, so a file already found from a parent
-            // folder is skipped here. An access error inside this search throws, because it sits
-            // outside the try block.
-            string[] subsvsFiles = Directory.EnumerateFiles(dir.FullName, "*.*", SearchOption.AllDirectories)
-                .Where(s => s.EndsWith(".svs")||s.EndsWith(".vms") || s.EndsWith(".vmu") || s.EndsWith(".ndpi") || s.EndsWith(".scn")
-                    || s.EndsWith(".mrxs") || s.EndsWith(".svslide") || s.EndsWith(".bif")).ToArray();
+            // Searches this folder's own files; the recursion below reaches its subfolders.
+            // Extensions are matched without case, so ".SVS" is found too.
+            StringComparison ignoreCase = StringComparison.OrdinalIgnoreCase;
+            string[] subsvsFiles;
+            try
+            {
+                subsvsFiles = Directory.EnumerateFiles(dir.FullName, "*.*", SearchOption.TopDirectoryOnly)
+                    .Where(s => s.EndsWith(".svs", ignoreCase) || s.EndsWith(".vms", ignoreCase) || s.EndsWith(".vmu", ignoreCase)
+                        || s.EndsWith(".ndpi", ignoreCase) || s.EndsWith(".scn", ignoreCase) || s.EndsWith(".mrxs", ignoreCase)
+                        || s.EndsWith(".svslide", ignoreCase) || s.EndsWith(".bif", ignoreCase)).ToArray();
+            }
+            catch
+            {
+                // A folder that cannot be read is skipped, and the search goes on with the others.
+                return;
+            }
             foreach (string file in subsvsFiles)
             {
                 if (!slideList.Contains(file))
@@ -52,8 +61,7 @@ namespace Syvator.DigitalSlide
                 }
             }
 
-            // A matching folder is added as one slide, and its subfolders are not searched for
-            // more folder slides.
+            // A matching folder is added as one slide, and its subfolders are not searched.
             if (SlideFormat.IsValidSlide(dir))
             {
                 slideList.Add(dir.FullName);

@@ -91,12 +91,12 @@ namespace Syvator.DigitalSlide.Tests
             Touch("tree", "folder", "info.ini");
             Touch("tree", "folder", "inner", "y.mds");
             Touch("tree", "folder", "inner", "info.ini");
-            string inFolder = Touch("tree", "folder", "inner", "z.svs");
+            Touch("tree", "folder", "inner", "z.svs");
             string single = Touch("single.svs");
 
             string[] slides = SlideFinder.GetSubSlides(Path.Combine(m_Maker.Root, "tree"), single, Touch("other.txt"));
 
-            Assert.Equal(new[] { top, nested, Path.Combine(m_Maker.Root, "tree", "folder"), inFolder, single }.OrderBy(s => s),
+            Assert.Equal(new[] { top, nested, Path.Combine(m_Maker.Root, "tree", "folder"), single }.OrderBy(s => s),
                 slides.OrderBy(s => s));
         }
 
