@@ -186,16 +186,16 @@ namespace Syvator.DigitalSlide
 
             // Zero or negative values from the data file mean not stored, so the info file values
             // are kept.
-            var iniScanObjective = m_MdsFile.GetScanObjective();
-            if (iniScanObjective > 0)
+            var mdsScanObjective = m_MdsFile.GetScanObjective();
+            if (mdsScanObjective > 0)
             {
-                this.ScanObjective = iniScanObjective;
+                this.ScanObjective = mdsScanObjective;
             }
 
-            var iniScale = m_MdsFile.GetScale();
-            if (iniScale > 0)
+            var mdsScale = m_MdsFile.GetScale();
+            if (mdsScale > 0)
             {
-                this.Scale = iniScale;
+                this.Scale = mdsScale;
             }
 
             // The barcode and its metadata from the info file win. The data file only fills them
@@ -760,11 +760,11 @@ namespace Syvator.DigitalSlide
         {
             // Looks for a stored thumbnail first: "1.jpg", then "1.jpeg", then "1.bmp". Only if
             // none exists is one rendered from the tiles.
-            string bufferFromFile = null;
+            string storedImagePath = null;
             string imagePath = Path.Combine(m_NameInfo.SlideDirName, "1.jpg");
             if (File.Exists(imagePath))
             {
-                bufferFromFile = imagePath;
+                storedImagePath = imagePath;
             }
             else
             {
@@ -772,13 +772,13 @@ namespace Syvator.DigitalSlide
                 imagePath = Path.Combine(m_NameInfo.SlideDirName, "1.jpeg");
                 if (File.Exists(imagePath))
                 {
-                    bufferFromFile = imagePath;
+                    storedImagePath = imagePath;
                 }
             }
 
-            if (!string.IsNullOrEmpty(bufferFromFile))
+            if (!string.IsNullOrEmpty(storedImagePath))
             {
-                var buffer = File.ReadAllBytes(bufferFromFile);
+                var buffer = File.ReadAllBytes(storedImagePath);
                 return buffer;
             }
 
