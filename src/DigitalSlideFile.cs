@@ -123,7 +123,7 @@ namespace Syvator.DigitalSlide
         private DateTime ReadCreateTime()
         {
             string createTimeText = m_SlideIni.GetCreateTimeText();
-            DateTime createTime = m_baseTime;
+            DateTime createTime;
             if (DateTime.TryParse(createTimeText, out createTime))
             {
                 return createTime;
@@ -633,8 +633,7 @@ namespace Syvator.DigitalSlide
 
         public ISubImage OpenSubImage(int imageId)
         {
-            ISubImage subImage = new SubImage(this, imageId);
-            return subImage;
+            return new SubImage(this, imageId);
         }
 
         public LayerInfo GetLayer(int layerIndex)
@@ -742,14 +741,12 @@ namespace Syvator.DigitalSlide
 		{
 			// Delegate BeginInvoke runs GetCellData on a thread-pool thread. EndGetCellData must
 			// be called with the returned result.
-			IAsyncResult asyncResult = m_GetCellDataCallback.BeginInvoke(layerIndex, row, col, callback, asyncState);
-			return asyncResult;
+			return m_GetCellDataCallback.BeginInvoke(layerIndex, row, col, callback, asyncState);
 		}
 
 		public byte[] EndGetCellData(IAsyncResult asyncResult)
 		{
-			byte[] bufferResult = m_GetCellDataCallback.EndInvoke(asyncResult);
-			return bufferResult;
+			return m_GetCellDataCallback.EndInvoke(asyncResult);
 		}
 
         /// <summary>
@@ -778,8 +775,7 @@ namespace Syvator.DigitalSlide
 
             if (!string.IsNullOrEmpty(storedImagePath))
             {
-                var buffer = File.ReadAllBytes(storedImagePath);
-                return buffer;
+                return File.ReadAllBytes(storedImagePath);
             }
 
             imagePath = Path.Combine(m_NameInfo.SlideDirName, "1.bmp");
@@ -1174,7 +1170,7 @@ namespace Syvator.DigitalSlide
                     DirectoryInfo direInfo = new DirectoryInfo(dirPath);
                     // Ordered by creation time, oldest first. A missing or empty folder gives
                     // null, not an empty array.
-                    FileInfo[] files = direInfo.GetFiles().OrderBy<FileInfo, DateTime>((p) => { return p.CreationTime; }).ToArray<FileInfo>();
+                    FileInfo[] files = direInfo.GetFiles().OrderBy(p => p.CreationTime).ToArray();
                     if ((files == null) || (files.Length == 0))
                     {
                         return null;
@@ -1372,7 +1368,7 @@ namespace Syvator.DigitalSlide
 
             // Encoder parameter for image quality
             EncoderParameter qualityParam =
-                new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+                new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
             // Jpeg image codec
             ImageCodecInfo jpegCodec = GetEncoderInfo("image/jpeg");
 
