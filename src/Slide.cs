@@ -206,8 +206,7 @@ namespace Syvator.DigitalSlide
         /// </summary>
         private void GetGuid()
         {
-            string infoIniName = this.InfoIniName;
-            INIFile iniFile = new INIFile(infoIniName);
+            INIFile iniFile = new INIFile(this.InfoIniName);
             this.Guid = iniFile.ReadValue("info", "Guid");
             if (string.IsNullOrEmpty(this.Guid))
             {
@@ -310,10 +309,8 @@ namespace Syvator.DigitalSlide
         /// </summary>
         public List<ROI> GetROIs()
         {
-            List<ROI> list = new List<ROI>();
             SlideINI ini = new SlideINI(InfoIniName);
-            list = ini.GetROIs();
-            return list;
+            return ini.GetROIs();
         }
 
         /// <summary>

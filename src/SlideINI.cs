@@ -218,23 +218,17 @@ namespace Syvator.DigitalSlide
         /// <returns></returns>
         public RectangleF GetScanRegion()
         {
-            RectangleF result = RectangleF.Empty;
             try
             {
                 float top, left, right, bottom;
-                string value1 = m_INIFile.ReadValue("info", "scanRegion_Top");
-                float.TryParse(value1, out top);
-                string value2 = m_INIFile.ReadValue("info", "scanRegion_Left");
-                float.TryParse(value2, out left);
-                string value3 = m_INIFile.ReadValue("info", "scanRegion_Right");
-                float.TryParse(value3, out right);
-                string value4 = m_INIFile.ReadValue("info", "scanRegion_Bottom");
-                float.TryParse(value4, out bottom);
+                float.TryParse(m_INIFile.ReadValue("info", "scanRegion_Top"), out top);
+                float.TryParse(m_INIFile.ReadValue("info", "scanRegion_Left"), out left);
+                float.TryParse(m_INIFile.ReadValue("info", "scanRegion_Right"), out right);
+                float.TryParse(m_INIFile.ReadValue("info", "scanRegion_Bottom"), out bottom);
 
                 // Edges missing from the file read as 0, so a missing Right or Bottom can give a
                 // negative width or height. For example, Left 10, Right 0 gives width -10.
-                result = new RectangleF(left, top, right - left, bottom - top);
-                return result;
+                return new RectangleF(left, top, right - left, bottom - top);
             }
             catch
             {
@@ -260,8 +254,7 @@ namespace Syvator.DigitalSlide
 
         public string GetScanMachineInfo()
         {
-            string ret = m_INIFile.ReadValue("info", "scanMachineInfo");
-            return ret;
+            return m_INIFile.ReadValue("info", "scanMachineInfo");
         }
 
         /// <summary>
@@ -306,14 +299,14 @@ namespace Syvator.DigitalSlide
             // Section numbers may have gaps, so the search runs up to maxID. Without maxID it
             // searches up to twice the count. For example, linknum 3 checks link0 through link6.
             int maxId = 0;
-            string spMaxId = m_INIFile.ReadValue("info", "maxID");
-            int.TryParse(spMaxId, out maxId);
+            string maxIdValue = m_INIFile.ReadValue("info", "maxID");
+            int.TryParse(maxIdValue, out maxId);
             if (maxId == 0) maxId = roiCount*2;
 
             int readCount = 0;
             for (int i = 0; i <= maxId; i++)
             {
-                string linkName = "link" + (i);
+                string linkName = "link" + i;
                 string checkValue = m_INIFile.ReadValue(linkName, "x1");
                 // A section counts as an ROI only when it has an x1 value.
                 if (!string.IsNullOrEmpty(checkValue))
