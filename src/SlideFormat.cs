@@ -12,7 +12,7 @@ namespace Syvator.DigitalSlide
         #region fields
 
         /// <summary>
-        /// Kept for reference. None of the methods shown here read it.
+        /// Kept for reference. No method reads it.
         /// </summary>
         private static string[] m_FileExtensions = new string[] { "mds", "mi2", "txt", "bmp", "jpg", "jpeg", "doc", "docx", "ini" };
         private static string[] m_IllegalExtensions = new string[] { "exe" };

@@ -114,7 +114,7 @@ namespace Syvator.DigitalSlide
         }
 
         /// <summary>
-        /// Get the specimen's creation date time in ticks.
+        /// Get the specimen's creation date time in seconds since 1970 (UTC).
         /// </summary>
         /// <returns></returns>
         public long GetCreateTime()

@@ -144,7 +144,7 @@ namespace Syvator.DigitalSlide
         public string InfoIniName { get; set; }
 
         /// <summary>
-        /// Gets or sets the slide notes directory.
+        /// Gets or sets the local path of the slide's Notes file.
         /// </summary>
         public string NotesName { get; set; }
 
