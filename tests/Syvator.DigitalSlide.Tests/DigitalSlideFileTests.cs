@@ -8,7 +8,7 @@ using Xunit;
 namespace Syvator.DigitalSlide.Tests
 {
     /// <summary>
-    /// Jobs 6 to 23: a slide opened with DigitalSlideFile, on a folder slide that SlideMaker writes.
+    /// A slide opened with DigitalSlideFile, on a folder slide that SlideMaker writes.
     /// </summary>
     public class DigitalSlideFileTests : IDisposable
     {

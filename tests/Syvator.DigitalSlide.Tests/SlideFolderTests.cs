@@ -6,7 +6,7 @@ using Xunit;
 namespace Syvator.DigitalSlide.Tests
 {
     /// <summary>
-    /// Jobs 1 to 5: slide paths, file checks, finding slides, listing a slide and its info.ini.
+    /// Slide paths, file checks, finding slides, listing a slide and its info.ini.
     /// </summary>
     public class SlideFolderTests : IDisposable
     {
